@@ -27,6 +27,7 @@ namespace KingmakerTwitchBot
         private BlueprintUnit m_defaultBlueprint;
         private BlueprintUnit m_unitBlueprint;
         private BlueprintCharacterClass m_UnitClass;
+        private bool m_IsListeningEvents;
 
         [JsonProperty]
         public UnitEntityData SpawnedUnit
@@ -86,6 +87,34 @@ namespace KingmakerTwitchBot
             TwitchMod.DebugLog("[AddTwitchFamiliar] OnFactDeactivate");
             DestroyFamiliar();
             StopListenEvents();
+        }
+
+        /// <summary>
+        /// The flag prevents a double subscribe or unsubscribe when the fact is activated or
+        /// deactivated again.
+        /// </summary>
+        private void StartListenEvents()
+        {
+            if (m_IsListeningEvents)
+            {
+                TwitchMod.DebugLog("[AddTwitchFamiliar] Already listening for events.");
+                return;
+            }
+
+            EventBus.Subscribe(this);
+            m_IsListeningEvents = true;
+        }
+
+        private void StopListenEvents()
+        {
+            if (!m_IsListeningEvents)
+            {
+                TwitchMod.DebugLog("[AddTwitchFamiliar] Not listening for events.");
+                return;
+            }
+
+            EventBus.Unsubscribe(this);
+            m_IsListeningEvents = false;
         }
 
         // ISceneHandler implementation

@@ -20,6 +20,9 @@ namespace KingmakerTwitchBot
 
         public static void DebugLog(string message)
         {
+#if DEBUG
+            Log(message);
+#endif
         }
 
         static bool Load(UnityModManager.ModEntry modEntry)
@@ -52,6 +55,7 @@ namespace KingmakerTwitchBot
             modEntry.OnGUI = OnGui;
             modEntry.OnSaveGUI = OnSaveGUI;
             modEntry.OnToggle = OnToggle;
+            modEntry.OnUnload = entry => { Unload(); return true; };
             return true;
         }
 

@@ -150,12 +150,12 @@ namespace KingmakerTwitchBot.Example
             Frame();
         }
 
-        /// <summary>One frame: the engine's Update and OnGUI, the settings page while it is open, then a game tick.</summary>
+        /// <summary>One frame: the settings page while it is open, the engine's Update and OnGUI, then a game tick.</summary>
         private void Frame()
         {
-            EngineHost.Frame(0.1f);
             if (m_Screen == "settings")
                 Mod.DrawSettings();
+            EngineHost.Frame(0.1f);
             Game.Instance.Tick();
         }
 

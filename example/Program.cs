@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -87,7 +86,10 @@ namespace KingmakerTwitchBot.Example
             Frame();
         }
 
-        /// <summary>Runs one command; every command but screen and settings runs a frame of 0.1 s after it.</summary>
+        /// <summary>
+        /// Runs one command; every command but screen and settings runs a frame of 0.1 s after it.
+        /// Screen repaints the overlay and settings draws the settings page, both without time passing.
+        /// </summary>
         public void Execute(string line)
         {
             string[] words = line.Trim().Split(' ');
@@ -111,7 +113,7 @@ namespace KingmakerTwitchBot.Example
                     break;
                 case "screen":
                     m_Screen = "overlay";
-                    Console.Write(GUILayout.Screens.GetValueOrDefault("overlay", ""));
+                    Console.Write(EngineHost.Repaint());
                     return;
                 case "settings":
                     m_Screen = "settings";

@@ -89,18 +89,24 @@ namespace UnityEngine
             Camera.main = new Camera();
         }
 
-        /// <summary>Sets Time.deltaTime, calls Update and then OnGUI (the "overlay" screen) on every live component.</summary>
+        /// <summary>Sets Time.deltaTime, calls Update on every live component, then repaints.</summary>
         public static void Frame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            List<Component> components = Live.SelectMany(o => o.Components).ToList();
-            foreach (Component component in components)
+            foreach (Component component in Live.SelectMany(o => o.Components).ToList())
                 Call(component, "Update");
+            Repaint();
+            Input.Hold();
+        }
+
+        /// <summary>Calls OnGUI on every live component, drawing the "overlay" screen; Unity may do so more than once a frame.</summary>
+        public static string Repaint()
+        {
             GUILayout.BeginScreen("overlay");
-            foreach (Component component in components)
+            foreach (Component component in Live.SelectMany(o => o.Components).ToList())
                 Call(component, "OnGUI");
             GUILayout.EndScreen();
-            Input.Hold();
+            return GUILayout.Screens["overlay"];
         }
 
         /// <summary>Calls a message method by name, private ones too; like Unity, an exception is logged and the frame goes on.</summary>

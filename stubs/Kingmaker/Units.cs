@@ -191,7 +191,6 @@ namespace Kingmaker.UnitLogic.Buffs
 
         public bool IsFromSpell { get; set; }
         public bool IsSuppressed { get; set; }
-        public bool IsPermanent { get; private set; }
 
         /// <summary>Gives the buff's components their owner and activates them, once.</summary>
         public void Activate()
@@ -217,7 +216,10 @@ namespace Kingmaker.UnitLogic.Buffs
 
         public void Remove() => Owner.Unit.Buffs.RemoveFact(this);
 
-        public void MakePermanent() => IsPermanent = true;
+        /// <summary>Buffs here have no duration: they last until removed.</summary>
+        public void MakePermanent()
+        {
+        }
     }
 
     public class BuffCollection : IEnumerable<Buff>

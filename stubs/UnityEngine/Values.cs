@@ -72,7 +72,6 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft,
         UpperCenter,
     }
 

@@ -20,25 +20,16 @@ namespace UnityModManagerNet
         public class ModEntry
         {
             public string Path;
-            public bool Enabled;
             public Action<ModEntry> OnGUI;
             public Action<ModEntry> OnSaveGUI;
             public Func<ModEntry, bool, bool> OnToggle;
             public Func<ModEntry, bool> OnUnload;
 
             /// <summary>Host side: the enable switch.</summary>
-            public void Toggle(bool value)
-            {
-                if (OnToggle != null && OnToggle(this, value))
-                    Enabled = value;
-            }
+            public void Toggle(bool value) => OnToggle?.Invoke(this, value);
 
             /// <summary>Host side: unloads the mod.</summary>
-            public void Unload()
-            {
-                if (OnUnload != null && OnUnload(this))
-                    Enabled = false;
-            }
+            public void Unload() => OnUnload?.Invoke(this);
 
             /// <summary>Host side: draws the settings page on the "settings" screen.</summary>
             public string DrawSettings()

@@ -58,6 +58,8 @@ namespace UnityEngine
         {
             s_Screen = screen;
             s_Control = 0;
+            s_Horizontal = 0;
+            s_Line.Clear();
             s_Text.Clear();
         }
 

@@ -75,8 +75,9 @@ namespace KingmakerTwitchBot.Tests
 
             Host again = new Host();
             again.Start(session.ModFolder);
-            Assert.Contains("[1: third]", again.Mod.DrawSettings());
-            Assert.Contains("[11: 3 of 1..9]", again.Mod.DrawSettings());
+            string page = again.Mod.DrawSettings();
+            Assert.Contains("[1: third]", page);
+            Assert.Contains("[11: 3 of 1..9]", page);
         }
     }
 }

@@ -950,6 +950,11 @@ namespace KingmakerTwitchBot
                 m_activeFamiliarBuff = null;
             }
 
+            if (mainChar == null)
+            {
+                return;
+            }
+
             mainChar.Buffs.RemoveFact(AddTwitchFamiliarBuff);
 
             // Matches are collected first and removed in a second loop, because removing facts

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Kingmaker;
+using Kingmaker.EntitySystem.Entities;
 using KingmakerTwitchBot.Example;
 using Xunit;
 
@@ -28,6 +29,12 @@ namespace KingmakerTwitchBot.Tests
             Assert.Empty(session.BotSays("chat alice !pf-help"));
             Assert.Equal("", session.Run("screen"));
 
+            UnitReference hero = Game.Instance.Player.MainCharacter;
+            Game.Instance.Player.MainCharacter = default(UnitReference);
+            session.Run("toggle on", "toggle off");
+            Assert.Empty(session.BotSays("chat alice !pf-help"));
+
+            Game.Instance.Player.MainCharacter = hero;
             session.Run("toggle on");
             Assert.Equal(new[] { Help }, session.BotSays("chat alice !pf-help"));
             session.Run("click 1", "unload");

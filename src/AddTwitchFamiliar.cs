@@ -197,6 +197,7 @@ namespace KingmakerTwitchBot
             if (HasLost || UnitCount != 1 || m_SpawnedUnit == null)
             {
                 DestroyAllFamiliarUnits();
+                m_SpawnedUnit = null;
                 SpawnFamiliar(target);
             }
             else

@@ -97,6 +97,11 @@ namespace KingmakerTwitchBot.Tests
             Assert.Equal(hero.Position, Assert.Single(Session.Familiars).Position);
             Assert.Equal(new[] { "Aria", "Bram", "@Twitch 4" }, Party);
             Assert.Equal(new[] { "[Pathfinder] alice is now in control!" }, session.BotSays("chat alice !control"));
+
+            UnitEntityData stray = Game.Instance.EntityCreator.SpawnUnit(BlueprintScriptableObject.Create<BlueprintUnit>("LeopardFamiliar", null), default(Vector3), default(Quaternion), Game.Instance.State.PlayerState.CrossSceneState);
+            stray.FreeformData["IsTwitchBotUnit"] = 1;
+            session.Run("mode Dialog on");
+            Assert.NotSame(stray, Assert.Single(Session.Familiars));
         }
     }
 }

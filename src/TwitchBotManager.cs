@@ -889,8 +889,9 @@ namespace KingmakerTwitchBot
         }
 
         /// <summary>
-        /// Any existing buff is removed first, so this always creates a fresh familiar. Spell
-        /// points, recharge time, controller and cooldown all reset to their starting values.
+        /// Any existing buff is removed first, so this creates a fresh familiar, or none outside the
+        /// default game mode. Spell points, recharge time, controller and cooldown all reset to
+        /// their starting values.
         /// </summary>
         private void AddFamiliarBuff()
         {
@@ -903,6 +904,7 @@ namespace KingmakerTwitchBot
             if (Game.Instance.CurrentMode != GameModeType.Default)
             {
                 this.m_lastDebugMessage = "Cannot create familiar at the moment";
+                return;
             }
 
             if (m_activeFamiliarBuff != null)

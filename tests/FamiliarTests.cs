@@ -64,6 +64,10 @@ namespace KingmakerTwitchBot.Tests
             Assert.Empty(Session.Familiars);
             Assert.Empty(hero.Buffs);
             Assert.Equal(new[] { "Aria", "Bram" }, Party);
+
+            Assert.Contains("Cannot create familiar at the moment", session.Run("mode Dialog on", "click 1", "click 4", "screen"));
+            Assert.Empty(Session.Familiars);
+            Assert.Empty(hero.Buffs);
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace KingmakerTwitchBot
             // Saved values are clamped on load because a hand-edited settings file can hold
             // anything. The sliders only keep values inside their bounds while they are being
             // drawn.
-            Settings.FamiliarControlTime = Mathf.Clamp(Settings.FamiliarControlTime, 30f, 300f);
+            Settings.FamiliarControlTime = Mathf.Clamp(Settings.FamiliarControlTime, TwitchBotSettings.FamiliarControlMin, TwitchBotSettings.FamiliarControlMax);
             Settings.SubControlMultiplier = Mathf.Clamp(Settings.SubControlMultiplier, 1f, 10f);
 
             Settings.SpellCooldown = Mathf.Clamp(Settings.SpellCooldown, TwitchBotSettings.SpellCooldownMin, TwitchBotSettings.SpellCooldownMax);

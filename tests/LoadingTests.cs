@@ -21,7 +21,7 @@ namespace KingmakerTwitchBot.Tests
             Assert.NotNull(session.Host.Mod.OnSaveGUI);
             Assert.NotNull(session.Host.Mod.OnToggle);
             XElement saved = Saved(session);
-            Assert.Equal("300", saved.Element("FamiliarControlTime").Value);
+            Assert.Equal("600", saved.Element("FamiliarControlTime").Value);
             Assert.Equal("9", saved.Element("MaxSpellLevel").Value);
             Assert.Equal("-5", saved.Element("FamiliarLevel").Value);
             Assert.Equal("0", saved.Element("QueueLength").Value);

@@ -70,7 +70,7 @@ namespace KingmakerTwitchBot.Tests
         public void SavingWritesTheSettingsReconnectsAndTheNextLoadReadsThem()
         {
             using Session session = new Session();
-            session.Run("settings", "set 1 other", "set 11 3", "save");
+            session.Run("settings", "set 1 other", "set 6 450", "set 11 3", "save");
             Assert.StartsWith("== Twitch - other - In Channel ==", session.Run("screen"));
             XElement saved = XElement.Load(Path.Combine(session.ModFolder, "Settings.xml"));
             Assert.Equal("other", saved.Element("TwitchChannel").Value);
@@ -84,6 +84,7 @@ namespace KingmakerTwitchBot.Tests
             again.Start(session.ModFolder);
             string page = again.Mod.DrawSettings();
             Assert.Contains("[1: third]", page);
+            Assert.Contains("[6: 450 of 30..600]", page);
             Assert.Contains("[11: 3 of 1..9]", page);
         }
     }

@@ -704,7 +704,7 @@ namespace KingmakerTwitchBot
 
         /// <summary>
         /// Checks run in order: game mode, arguments, sender, spell exists, level cap, spell
-        /// points. Each failure replies in chat and stops before any state changes.
+        /// points, cooldown. Each failure replies in chat and stops before any state changes.
         /// </summary>
         private void DoCast(string[] args, ChatMessage chatMessage)
         {
@@ -754,6 +754,12 @@ namespace KingmakerTwitchBot
             if (TwitchMod.Settings.UseSpellPoints && spellLevel > m_spellPoints)
             {
                 m_TwitchClient.SendMessage(chatMessage.Channel, "[Pathfinder] Not enough spell points! Wait for your points to recharge.");
+                return;
+            }
+
+            if (m_spellCoolDown > 0)
+            {
+                m_TwitchClient.SendMessage(chatMessage.Channel, "[Pathfinder] Spell is on cooldown! Wait for the cooldown to end.");
                 return;
             }
 

@@ -942,7 +942,8 @@ namespace KingmakerTwitchBot
 
         /// <summary>
         /// Clears both the tracked buff and any copies left on the main character, for example from
-        /// a loaded save, then destroys the spawned familiar units.
+        /// a loaded save, then destroys the spawned familiar units. With no main character loaded,
+        /// only the tracked buff is cleared.
         /// </summary>
         private void RemoveFamiliarBuff()
         {

@@ -180,7 +180,7 @@ namespace KingmakerTwitchBot
                 GUILayout.Label("Familiar Control Time (s):", GUILayout.Width(150));
                 GUILayout.Space(10);
                 // Snaps to whole tens by flooring, so dragging to 247 stores 240. The slider
-                // bounds are FamiliarControlMin/Max, which are not the 30..300 used when loading.
+                // bounds are FamiliarControlMin/Max, the same bounds used when loading.
                 Settings.FamiliarControlTime = Mathf.Floor(GUILayout.HorizontalSlider(Settings.FamiliarControlTime, TwitchBotSettings.FamiliarControlMin, TwitchBotSettings.FamiliarControlMax, GUILayout.Width(200)) / 10) * 10;
                 GUILayout.Label($" {Settings.FamiliarControlTime}", GUILayout.Width(50));
                 GUILayout.Space(20);

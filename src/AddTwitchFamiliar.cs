@@ -62,7 +62,7 @@ namespace KingmakerTwitchBot
             { "firelemental", "37b3eb7ca48264247b3247c732007aef" } };
         public AddTwitchFamiliar()
         {
-            m_defaultBlueprint = Utilities.GetBlueprintByGuid<BlueprintUnit>("54cf380dee486ff42b803174d1b9da1b");
+            m_defaultBlueprint = Utilities.GetBlueprintByGuid<BlueprintUnit>(m_availableBlueprintGUIDs["leopard"]);
             m_unitBlueprint = m_defaultBlueprint;
         }
 

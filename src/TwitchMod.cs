@@ -39,7 +39,7 @@ namespace KingmakerTwitchBot
             // anything. The sliders only keep values inside their bounds while they are being
             // drawn.
             Settings.FamiliarControlTime = Mathf.Clamp(Settings.FamiliarControlTime, TwitchBotSettings.FamiliarControlMin, TwitchBotSettings.FamiliarControlMax);
-            Settings.SubControlMultiplier = Mathf.Clamp(Settings.SubControlMultiplier, 1f, 10f);
+            Settings.SubControlMultiplier = Mathf.Clamp(Settings.SubControlMultiplier, TwitchBotSettings.SubControlScaleMin, TwitchBotSettings.SubControlScaleMax);
 
             Settings.SpellCooldown = Mathf.Clamp(Settings.SpellCooldown, TwitchBotSettings.SpellCooldownMin, TwitchBotSettings.SpellCooldownMax);
             Settings.SubCooldownScale = Mathf.Clamp(Settings.SubCooldownScale, TwitchBotSettings.SubCooldownScaleMin, TwitchBotSettings.SubCooldownScaleMax);

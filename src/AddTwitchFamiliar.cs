@@ -316,14 +316,14 @@ namespace KingmakerTwitchBot
             int characterLevel = m_SpawnedUnit.Value.Descriptor.Progression.CharacterLevel;
             // Target level is party level plus the FamiliarLevel offset, never below 1; with party
             // level 5 and offset -2 it is 3, and hit points become 30.
-            int num = Math.Max(1, Game.Instance.Player.PartyLevel + TwitchMod.Settings.FamiliarLevel);
+            int targetLevel = Math.Max(1, Game.Instance.Player.PartyLevel + TwitchMod.Settings.FamiliarLevel);
             // Levels are only added, never removed, so a unit already above the target keeps its
             // level.
-            for (int i = characterLevel; i < num; i++)
+            for (int i = characterLevel; i < targetLevel; i++)
             {
                 m_SpawnedUnit.Value.Descriptor.Progression.AddClassLevel(m_UnitClass);
             }
-            m_SpawnedUnit.Value.Descriptor.Stats.HitPoints.BaseValue = num * 10;
+            m_SpawnedUnit.Value.Descriptor.Stats.HitPoints.BaseValue = targetLevel * 10;
             UpdateName();
         }
 

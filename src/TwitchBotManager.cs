@@ -654,31 +654,30 @@ namespace KingmakerTwitchBot
         }
 
         /// <summary>
-        /// Despite the variable name, this returns the lowest level across all spell lists and
-        /// pretend levels, because a spell counts at its cheapest class. It returns -1 when the
-        /// spell is on no list.
+        /// Returns the lowest level across all spell lists and pretend levels, because a spell
+        /// counts at its cheapest class. It returns -1 when the spell is on no list.
         /// </summary>
         private int CalculateSpellLevel(BlueprintAbility spell)
         {
-            int maxLevel = -1;
+            int minLevel = -1;
 
             foreach (var spellList in spell.GetComponents<SpellListComponent>())
             {
-                if (maxLevel == -1 || spellList.SpellLevel < maxLevel)
+                if (minLevel == -1 || spellList.SpellLevel < minLevel)
                 {
-                    maxLevel = spellList.SpellLevel;
+                    minLevel = spellList.SpellLevel;
                 }
             }
 
-            foreach (var spellList in spell.GetComponents<PretendSpellLevel>())
+            foreach (var pretendLevel in spell.GetComponents<PretendSpellLevel>())
             {
-                if (maxLevel == -1 || spellList.SpellLevel < maxLevel)
+                if (minLevel == -1 || pretendLevel.SpellLevel < minLevel)
                 {
-                    maxLevel = spellList.SpellLevel;
+                    minLevel = pretendLevel.SpellLevel;
                 }
             }
 
-            return maxLevel;
+            return minLevel;
         }
 
         /// <summary>
@@ -709,7 +708,7 @@ namespace KingmakerTwitchBot
         private void DoCast(string[] args, ChatMessage chatMessage)
         {
             var sender_name = chatMessage.DisplayName.ToLower();
-            var civ_name = chatMessage.Channel.ToLower();
+            var channel_name = chatMessage.Channel.ToLower();
 
             if (!ShouldAllowCasting())
             {
@@ -725,7 +724,7 @@ namespace KingmakerTwitchBot
 
             // The channel owner, whose name equals the channel, can always cast. Anyone else must
             // be the current controller.
-            if (sender_name != civ_name && sender_name != m_currentController)
+            if (sender_name != channel_name && sender_name != m_currentController)
             {
                 m_TwitchClient.SendMessage(TwitchMod.Settings.TwitchChannel, "[Pathfinder] " + m_currentController + " is currently controller the familiar. Use !control when the time runs out to take control!");
                 return;

@@ -814,8 +814,7 @@ namespace KingmakerTwitchBot
                             {
                                 // Picks the nearest remembered enemy whose unit is loaded. Entries
                                 // without a loaded unit are skipped because distance needs one.
-                                var playerInfo = Game.Instance.Player.MainCharacter;
-                                var memory = playerInfo.Value.Memory;
+                                var memory = Game.Instance.Player.MainCharacter.Value.Memory;
                                 target = null;
 
                                 foreach (var unit in memory.Enemies)
@@ -837,8 +836,7 @@ namespace KingmakerTwitchBot
                                 // chosen.
                                 if (t.Length > 2)
                                 {
-                                    var playerInfo = Game.Instance.Player.MainCharacter;
-                                    var memory = playerInfo.Value.Memory;
+                                    var memory = Game.Instance.Player.MainCharacter.Value.Memory;
                                     target = null;
 
                                     foreach (var unit in Game.Instance.Player.Party)

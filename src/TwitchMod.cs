@@ -165,7 +165,7 @@ namespace KingmakerTwitchBot
             GUILayout.BeginHorizontal();
             {
                 GUILayout.Label("Toggle Twitch Familiar Overlay: Ctrl+Shift+", GUILayout.ExpandWidth(false));
-                string hotKey = GUILayout.TextField(Settings.OverlayHotKey.ToString(), GUILayout.Width(100));
+                string hotKey = GUILayout.TextField(Settings.OverlayHotKey, GUILayout.Width(100));
                 // Keeps only the last character typed, so the field always holds at most one key.
                 // Typing "ab" stores "b", and clearing the field stores an empty string.
                 Settings.OverlayHotKey = hotKey.Length > 0 ? hotKey[hotKey.Length - 1].ToString() : "";
